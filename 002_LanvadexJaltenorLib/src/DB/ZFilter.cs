@@ -6,7 +6,6 @@ using System.Data.Common;
 using Newtonsoft.Json;
 using System.IO;
 using System.Text;
-using Lanvadex.SyncConnector.SV3.SyncMessage;
 
 namespace Lanvadex.JaltenorLib.DB
 {

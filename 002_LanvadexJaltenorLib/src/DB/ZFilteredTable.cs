@@ -5,8 +5,6 @@ using System.Data;
 using System.Data.Common;
 using Newtonsoft.Json;
 using System.IO;
-using Lanvadex.Log;
-using Lanvadex.SyncConnector.SV3.SyncMessage;
 
 namespace Lanvadex.JaltenorLib.DB
 {

@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using System;
 using System.Data.Common;
+using Common = Lanvadex.JaltenorLib;
 
 namespace Lanvadex.JaltenorLib.DB.SqlServer
 {

@@ -24,6 +24,104 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		SqlCommand _cmdGetACL;
 		SqlCommand _cmdMergeACLRecord;
 
+		/// <summary>
+		/// A database source checks and writes its users and groups in its own tables; any other
+		/// source checks the names against this DB file's ACL rows. An existing who is loaded with
+		/// its ACL rows for the source's scheme, and a group of a database source with its members.
+		/// </summary>
+		public Permissions(ZSqlServerConn conn, AuthenticationSource authSource, string who, bool isGroup)
+			: base(authSource, who, isGroup)
+		{
+			_conn = conn;
+			var da = authSource as DatabaseAuthSource;
+			_userConn = (da != null && da.UserDatabase != null) ? (ZSqlServerConn)da.UserDatabase.Connection : conn;
+
+			string acl = string.Format("[lanvadex].[{0}{1}]", authSource.DBFile, DB_ACL_TABLE_SUFFIX);
+			if (da != null)
+			{
+				_cmdCheckUser = NewCommand(_userConn, string.Format("SELECT [name] FROM {0} WHERE [name] = @name", da.UserTable), "@name");
+				_cmdCheckGroup = NewCommand(_userConn, string.Format("SELECT COUNT(*) FROM {0} WHERE [groupname] = @groupname", da.GroupTable), "@groupname");
+			}
+			else
+			{
+				_cmdCheckUser = NewCommand(_conn, string.Format("SELECT [who] FROM {0} WHERE [who] = @name AND [scheme] = @scheme", acl), "@name", "@scheme");
+				_cmdCheckGroup = NewCommand(_conn, string.Format("SELECT COUNT(*) FROM {0} WHERE [who] = @groupname AND [scheme] = @scheme", acl), "@groupname", "@scheme");
+				_cmdCheckUser.Parameters["@scheme"].Value = _cmdCheckGroup.Parameters["@scheme"].Value = authSource.Scheme;
+			}
+			if (da != null && da.UserDatabase != null)
+			{
+				_cmdSaveUser = NewCommand(_userConn, string.Format("UPDATE {0} SET [pass] = @pass WHERE [name] = @name; IF @@ROWCOUNT = 0 INSERT INTO {0} ([name], [pass]) VALUES (@name, @pass);", da.UserTable), "@name", "@pass");
+				_cmdClearGroupMembership = NewCommand(_userConn, string.Format("DELETE FROM {0} WHERE [groupname] = @groupname", da.GroupTable), "@groupname");
+				_cmdMergeGroupMembership = NewCommand(_userConn, string.Format("IF NOT EXISTS (SELECT * FROM {0} WHERE [groupname] = @groupname AND [username] = @username) INSERT INTO {0} ([username], [groupname]) VALUES (@username, @groupname);", da.GroupTable), "@groupname", "@username");
+			}
+
+			_cmdGetACL = NewCommand(_conn, string.Format("SELECT [id], [tbl_id], [op], [result], [priority] FROM {0} WHERE [who] = @who AND [scheme] = @scheme", acl), "@who", "@scheme");
+
+			_cmdMergeACLRecord = _conn.CreateCommand();
+			_cmdMergeACLRecord.CommandText = string.Format("UPDATE {0} SET [tbl_id] = @tbl_id, [op] = @op, [result] = @result, [scheme] = @scheme, [who] = @who, [priority] = @priority WHERE [id] = @id; "
+				+ "IF @@ROWCOUNT = 0 BEGIN INSERT INTO {0} ([tbl_id], [op], [result], [scheme], [who], [priority]) VALUES (@tbl_id, @op, @result, @scheme, @who, @priority); SELECT CAST(SCOPE_IDENTITY() AS bigint); END ELSE SELECT @id;", acl);
+			_cmdMergeACLRecord.Parameters.Add("@id", SqlDbType.BigInt);
+			_cmdMergeACLRecord.Parameters.Add("@tbl_id", SqlDbType.Int);
+			_cmdMergeACLRecord.Parameters.Add("@op", SqlDbType.NVarChar, 50);
+			_cmdMergeACLRecord.Parameters.Add("@result", SqlDbType.NVarChar, 6);
+			_cmdMergeACLRecord.Parameters.Add("@scheme", SqlDbType.NVarChar, 300);
+			_cmdMergeACLRecord.Parameters.Add("@who", SqlDbType.NVarChar, 100);
+			_cmdMergeACLRecord.Parameters.Add("@priority", SqlDbType.Int);
+
+			if (who == null) return;
+
+			string dbWho = isGroup ? ZACL.UiToDbGroupname(who) : ZACL.UiToDbUsername(who);
+			_cmdGetACL.Parameters["@who"].Value = dbWho;
+			_cmdGetACL.Parameters["@scheme"].Value = ZACL.GetSchemeStringForDbUsername(dbWho, authSource.Scheme);
+			using (var reader = _conn.ExecuteReader(_cmdGetACL))
+			{
+				while (reader.Read())
+				{
+					TblPermission p;
+					if (reader.IsDBNull(1))
+					{
+						if (_anyTablePermission == null) _anyTablePermission = new TblPermission();
+						p = _anyTablePermission;
+					}
+					else if (!_permissions.TryGetValue(reader.GetInt32(1), out p))
+					{
+						p = new TblPermission();
+						_permissions.Add(reader.GetInt32(1), p);
+					}
+					long id = reader.GetInt64(0);
+					object result = reader.IsDBNull(3) ? DB_RESULT_UNSET : reader.GetString(3);
+					switch (reader.GetString(2))
+					{
+						case DB_OP_ADD: p.Add = result; p.idAdd = id; break;
+						case DB_OP_MOD: p.Modify = result; p.idModify = id; break;
+						case DB_OP_DEL: p.Delete = result; p.idDelete = id; break;
+						case DB_OP_PULL: p.Pull = result; p.idPull = id; break;
+					}
+					if (!reader.IsDBNull(4)) _priority = reader.GetInt32(4);
+				}
+			}
+
+			if (isGroup && da != null && da.UserDatabase != null && da.UserDatabase.TableExists(da.GroupTable))
+			{
+				foreach (DataRow r in da.UserDatabase.GetGroupMembers(who, da.GroupTable).Rows)
+				{
+					_groupMembers.Add((string)r["username"]);
+				}
+			}
+			UpdateState();
+		}
+
+		static SqlCommand NewCommand(ZSqlServerConn conn, string sql, params string[] parameters)
+		{
+			var cmd = conn.CreateCommand();
+			cmd.CommandText = sql;
+			foreach (var name in parameters)
+			{
+				cmd.Parameters.Add(name, SqlDbType.NVarChar, 300);
+			}
+			return cmd;
+		}
+
 		public override void SaveStateInMemory()
 		{
 			if (!_dirty) return;

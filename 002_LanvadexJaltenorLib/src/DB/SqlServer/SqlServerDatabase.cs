@@ -1187,7 +1187,7 @@ DEALLOCATE tbl_cursor; ", dbfilename);
             {
                 cmd.Transaction = (SqlTransaction)tx;
             }
-            cmd.CommandText = string.Format("IF object_id('{0}$t$uf', 'U') IS NOT NULL DELETE FROM [lanvadex].[{0:s}$t$uf] WHERE [who]=@who AND [scheme]=@scheme", dbfile);
+            cmd.CommandText = string.Format("IF object_id('[lanvadex].[{0}$t$uf]', 'U') IS NOT NULL DELETE FROM [lanvadex].[{0:s}$t$uf] WHERE [who]=@who AND [scheme]=@scheme", dbfile);
             cmd.Parameters.AddWithValue("@who", who);
             cmd.Parameters.AddWithValue("@scheme", scheme);
             cmd.ExecuteNonQuery();

@@ -7,7 +7,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-using lanvadex;
 
 namespace Lanvadex.JaltenorLib.DB.SqlServer
 {
