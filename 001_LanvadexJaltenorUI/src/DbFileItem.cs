@@ -1,0 +1,28 @@
+using Lanvadex.JaltenorLib.DB;
+
+namespace Lanvadex.JaltenorUI
+{
+	/// <summary>
+	/// A DB file registered in the primary database, with its default auth scheme.
+	/// </summary>
+	internal class DbFileItem
+	{
+		public DbFileItem(ZPrimaryDatabase primaryDB, string dbfile)
+		{
+			Name = dbfile;
+			DefaultScheme = primaryDB.GetDefaultScheme(dbfile);
+		}
+
+		public string Name { get; }
+
+		/// <summary>
+		/// Null when the file has no scheme of its own.
+		/// </summary>
+		public string DefaultScheme { get; }
+
+		public override string ToString()
+		{
+			return Name;
+		}
+	}
+}
