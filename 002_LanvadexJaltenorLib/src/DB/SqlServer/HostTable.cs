@@ -86,13 +86,13 @@ ORDER BY c.column_id";
 			_allColumns = Query(ColumnsSql, _objectId);
 		}
 
-		DataTable Query(string sql, int objectId)
+		DataTable Query(string sql, object value, string parameter = "@object_id")
 		{
 			var dt = new DataTable();
 			using (var cmd = _db.SqlServerConnection.CreateCommand())
 			{
 				cmd.CommandText = sql;
-				cmd.Parameters.AddWithValue("@object_id", objectId);
+				cmd.Parameters.AddWithValue(parameter, value);
 				new SqlDataAdapter(cmd).Fill(dt);
 			}
 			return dt;
@@ -172,7 +172,7 @@ ORDER BY c.column_id";
 					if (Prepared)
 					{
 						var names = new HashSet<string>(_allColumns.Rows.Cast<DataRow>().Select(r => (string)r["column_name"]), StringComparer.OrdinalIgnoreCase);
-						foreach (DataRow r in Query("SELECT c.name FROM sys.columns c WHERE c.object_id = OBJECT_ID(@old) AND c.name NOT IN ('z_rv', 'z_rid')", OldTableName(_preparedDbFile)).Rows)
+						foreach (DataRow r in Query("SELECT c.name FROM sys.columns c WHERE c.object_id = OBJECT_ID(@old) AND c.name NOT IN ('z_rv', 'z_rid')", OldTableName(_preparedDbFile), "@old").Rows)
 						{
 							if (!names.Contains((string)r[0]))
 							{
@@ -183,18 +183,6 @@ ORDER BY c.column_id";
 				}
 				return _schemaIssues;
 			}
-		}
-
-		DataTable Query(string sql, string oldTable)
-		{
-			var dt = new DataTable();
-			using (var cmd = _db.SqlServerConnection.CreateCommand())
-			{
-				cmd.CommandText = sql;
-				cmd.Parameters.AddWithValue("@old", oldTable);
-				new SqlDataAdapter(cmd).Fill(dt);
-			}
-			return dt;
 		}
 
 		void CheckCompatibility()
