@@ -9,20 +9,12 @@ namespace Lanvadex.JaltenorUI
 	{
 		public DbFileItem(ZPrimaryDatabase primaryDB, string dbfile)
 		{
-			Name = dbfile;
 			DefaultScheme = primaryDB.GetDefaultScheme(dbfile);
 		}
-
-		public string Name { get; }
 
 		/// <summary>
 		/// Null when the file has no scheme of its own.
 		/// </summary>
 		public string DefaultScheme { get; }
-
-		public override string ToString()
-		{
-			return Name;
-		}
 	}
 }

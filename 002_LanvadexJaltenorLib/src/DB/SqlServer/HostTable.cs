@@ -403,9 +403,9 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 			return whyNot.Count == 0;
 		}
 
-		string PkeyList(string alias)
+		string PkeyList()
 		{
-			return string.Join(", ", PkeyColumns.Rows.Cast<DataRow>().Select(r => alias + Quote((string)r["column_name"])));
+			return string.Join(", ", PkeyColumns.Rows.Cast<DataRow>().Select(r => Quote((string)r["column_name"])));
 		}
 
 		/// <summary>
@@ -417,11 +417,12 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 		{
 			string id = _objectId.ToString();
 			string old = OldTableName(dbFileName);
-			string synced = GetMsSqlColumnDefinitions(_allColumns, false, false, null, r => IsPkey(r) || CanBeSynced(r, out string m));
-			string cols = string.Join(", ", _allColumns.Rows.Cast<DataRow>().Where(r => IsPkey(r) || CanBeSynced(r, out string m)).Select(r => Quote((string)r["column_name"])));
+			Func<DataRow, bool> isSynced = r => IsPkey(r) || CanBeSynced(r, out string m);
+			string synced = GetMsSqlColumnDefinitions(_allColumns, false, false, null, isSynced);
+			string cols = string.Join(", ", _allColumns.Rows.Cast<DataRow>().Where(isSynced).Select(r => Quote((string)r["column_name"])));
 			var sb = new StringBuilder();
 			sb.AppendFormat("CREATE TABLE [lanvadex].[{0}$z$x${1}] ([x] int NULL);\nGO\n", dbFileName, id);
-			sb.AppendFormat("CREATE TABLE {0} ({1}, [z_rid] bigint IDENTITY(1,1) NOT NULL UNIQUE, [z_rv] bigint NOT NULL DEFAULT 0, PRIMARY KEY ({2}));\nGO\n", old, synced, PkeyList(""));
+			sb.AppendFormat("CREATE TABLE {0} ({1}, [z_rid] bigint IDENTITY(1,1) NOT NULL UNIQUE, [z_rv] bigint NOT NULL DEFAULT 0, PRIMARY KEY ({2}));\nGO\n", old, synced, PkeyList());
 			sb.AppendFormat("CREATE TABLE [lanvadex].[{0}$z$rv${1}] ([z_rv] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY, [rid] bigint NOT NULL, [txid] bigint NOT NULL REFERENCES [lanvadex].[{0}$t$tx] ([txid]));\nGO\n", dbFileName, id);
 			sb.AppendFormat("CREATE TABLE [lanvadex].[{0}$z$dd${1}] ([rv] bigint NOT NULL PRIMARY KEY REFERENCES [lanvadex].[{0}$z$rv${1}] ([z_rv]), [txid] bigint NOT NULL REFERENCES [lanvadex].[{0}$t$tx] ([txid]));\nGO\n", dbFileName, id);
 			sb.AppendFormat("CREATE VIEW [lanvadex].[{0}$z$deleted_rvs${1}] WITH SCHEMABINDING AS SELECT rv.[z_rv] AS z_rv, rv.[rid] AS rid, rv.[txid] AS add_txid, dd.[txid] AS del_txid FROM [lanvadex].[{0}$z$dd${1}] AS dd JOIN [lanvadex].[{0}$z$rv${1}] AS rv ON (dd.[rv] = rv.[z_rv]);\nGO\n", dbFileName, id);
@@ -436,7 +437,7 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 			}
 			sb.AppendFormat("INSERT INTO [lanvadex].[{0}$t$t] ([object_id]) VALUES ({1});\nGO\n", dbFileName, id);
 			sb.AppendFormat("DECLARE @s nvarchar(max) = lanvadex.GetIdLockViewCreateStmt(N'{0}', N'{1}', N'{2}', N'{3}');\nEXEC sp_executesql @s;\nGO\n", Util.EscapeSqlString(_schema), Util.EscapeSqlString(_name), id, dbFileName);
-			sb.AppendFormat("DECLARE @old_tbl_id int = OBJECT_ID(N'{0}');\nEXEC lanvadex.UpdateSchema N'{1}', N'{2}', N'{3}', N'{4}', @old_tbl_id;\nGO\n", Util.EscapeSqlString(old), Util.EscapeSqlString(_schema), Util.EscapeSqlString(_name), dbFileName, id);
+			sb.Append(UpdateSchemaScript(dbFileName));
 			return sb.ToString();
 		}
 
@@ -456,6 +457,14 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 			}
 			sb.AppendFormat("DELETE FROM [lanvadex].[{0}$t$t] WHERE [object_id] = {1};\nGO\n", dbFileName, id);
 			return sb.ToString();
+		}
+
+		/// <summary>
+		/// Rebuilds the table's triggers from its synced copy in that DB file.
+		/// </summary>
+		string UpdateSchemaScript(string dbFileName)
+		{
+			return string.Format("DECLARE @old_tbl_id int = OBJECT_ID(N'{0}');\nEXEC lanvadex.UpdateSchema N'{1}', N'{2}', N'{3}', N'{4}', @old_tbl_id;\nGO\n", Util.EscapeSqlString(OldTableName(dbFileName)), Util.EscapeSqlString(_schema), Util.EscapeSqlString(_name), dbFileName, _objectId);
 		}
 
 		public bool StopSyncingColumn(string column_name, out string errors)
@@ -506,7 +515,7 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 				alter += string.Format("UPDATE o SET o.{0} = t.{0} FROM {1} o JOIN {2}.{3} t ON {4};\nGO\n", Quote((string)row["column_name"]), old, Quote(_schema), Quote(_name),
 					string.Join(" AND ", PkeyColumns.Rows.Cast<DataRow>().Select(r => "o." + Quote((string)r["column_name"]) + " = t." + Quote((string)r["column_name"]))));
 			}
-			alter += string.Format("DECLARE @old_tbl_id int = OBJECT_ID(N'{0}');\nEXEC lanvadex.UpdateSchema N'{1}', N'{2}', N'{3}', N'{4}', @old_tbl_id;\nGO\n", Util.EscapeSqlString(old), Util.EscapeSqlString(_schema), Util.EscapeSqlString(_name), _preparedDbFile, _objectId);
+			alter += UpdateSchemaScript(_preparedDbFile);
 			return _db.ExecuteDBOperationAndCaptureMessages(() => _db.ExecuteBatchSql(alter), out errors);
 		}
 	}

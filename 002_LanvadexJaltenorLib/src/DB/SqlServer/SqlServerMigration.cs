@@ -23,6 +23,10 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		readonly List<string> _warnings = new List<string>();
 		readonly List<string> _errors = new List<string>();
 		readonly Dictionary<int, int> _tableMap = new Dictionary<int, int>();
+		/// <summary>
+		/// For each prepared source table, its column ids mapped to the target's by column name.
+		/// </summary>
+		readonly Dictionary<int, Dictionary<int, int>> _columnMaps = new Dictionary<int, Dictionary<int, int>>();
 
 		internal SqlServerMigration(ZPrimaryDatabase sourcePrimary, ZDatabase sourceDB, ZPrimaryDatabase targetPrimary, ZDatabase targetDB, string dbfilename, string targetDBFilename)
 		{
@@ -142,6 +146,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				}
 				_target.ExecuteBatchSql(table.GetPrepareSqlScript(_targetDbfile));
 				_tableMap[(int)r["object_id"]] = table.ObjectId;
+				_columnMaps[(int)r["object_id"]] = ColumnMap((int)r["object_id"], table);
 			}
 		}
 
@@ -199,7 +204,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				{
 					if (int.TryParse(p.Name, out int id) && _tableMap.TryGetValue(id, out int targetId))
 					{
-						mapped[targetId.ToString()] = MapColumns(id, targetId, p.Value);
+						mapped[targetId.ToString()] = MapColumns(id, p.Value);
 					}
 				}
 				insert.Parameters.Clear();
@@ -224,11 +229,11 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// <summary>
 		/// The excluded columns of a filtered table are keyed by column id, mapped by column name.
 		/// </summary>
-		JToken MapColumns(int sourceTable, int targetTable, JToken table)
+		JToken MapColumns(int sourceTable, JToken table)
 		{
 			var cols = table["cols"] as JObject;
 			if (cols == null) return table;
-			var map = ColumnMap(sourceTable, targetTable);
+			var map = _columnMaps[sourceTable];
 			var mapped = new JObject();
 			foreach (var c in cols.Properties())
 			{
@@ -241,9 +246,9 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			return table;
 		}
 
-		Dictionary<int, int> ColumnMap(int sourceTable, int targetTable)
+		Dictionary<int, int> ColumnMap(int sourceTable, IZHostTable targetTable)
 		{
-			var targetCols = _target.GetHostTable(targetTable).AllColumns.Rows.Cast<DataRow>().ToDictionary(r => (string)r["column_name"], r => (int)r["column_id"], StringComparer.OrdinalIgnoreCase);
+			var targetCols = targetTable.AllColumns.Rows.Cast<DataRow>().ToDictionary(r => (string)r["column_name"], r => (int)r["column_id"], StringComparer.OrdinalIgnoreCase);
 			var map = new Dictionary<int, int>();
 			foreach (DataRow r in _source.GetHostTable(sourceTable).AllColumns.Rows)
 			{
@@ -276,7 +281,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				_target.ConflictResolution.SaveConflictRules(pair.Value, modAfterDel, delAfterMod, modAfterMod, pk, mappedFks);
 
 				_source.ConflictResolution.GetColumnMergeRules(pair.Key, out var defaultRule, out var columnRules);
-				var columns = ColumnMap(pair.Key, pair.Value);
+				var columns = _columnMaps[pair.Key];
 				var mappedColumns = new Dictionary<int, ZConflictResolution.ColumnMergeRule>();
 				foreach (var c in columnRules)
 				{
