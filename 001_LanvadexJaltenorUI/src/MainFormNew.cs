@@ -16,17 +16,17 @@ namespace Lanvadex.JaltenorUI
 	/// </summary>
 	public class MainFormNew : Form
 	{
-		TextBox ServerTextBox;
-		TextBox DatabaseTextBox;
-		TextBox LoginTextBox;
-		TextBox PasswordTextBox;
-		Button ConnectButton;
-		ListBox DbFileListBox;
-		Button TestClientButton;
-		Button AddUserButton;
-		Button AddGroupButton;
-		TextBox GroupTextBox;
-		Button GroupMembersButton;
+		private TextBox ServerTextBox;
+		private TextBox DatabaseTextBox;
+		private TextBox LoginTextBox;
+		private TextBox PasswordTextBox;
+		private Button ConnectButton;
+		private ListBox DbFileListBox;
+		private Button TestClientButton;
+		private Button AddUserButton;
+		private Button AddGroupButton;
+		private TextBox GroupTextBox;
+		private Button GroupMembersButton;
 
 		public MainFormNew()
 		{
@@ -57,7 +57,7 @@ namespace Lanvadex.JaltenorUI
 			}
 		}
 
-		string SelectedDbFile
+		private string SelectedDbFile
 		{
 			get { return DbFileListBox.SelectedItem as string; }
 		}
@@ -65,7 +65,7 @@ namespace Lanvadex.JaltenorUI
 		/// <summary>
 		/// A failure of any action is shown, and the window stays.
 		/// </summary>
-		void Run(Action action)
+		private void Run(Action action)
 		{
 			Cursor = Cursors.WaitCursor;
 			try
@@ -82,7 +82,7 @@ namespace Lanvadex.JaltenorUI
 			}
 		}
 
-		void ConnectButton_Click(object sender, EventArgs e)
+		private void ConnectButton_Click(object sender, EventArgs e)
 		{
 			Run(() =>
 			{
@@ -114,7 +114,7 @@ namespace Lanvadex.JaltenorUI
 			});
 		}
 
-		void DbFileListBox_SelectedIndexChanged(object sender, EventArgs e)
+		private void DbFileListBox_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			string dbfile = SelectedDbFile;
 			if (dbfile == null) return;
@@ -128,12 +128,12 @@ namespace Lanvadex.JaltenorUI
 			});
 		}
 
-		void TestClientButton_Click(object sender, EventArgs e)
+		private void TestClientButton_Click(object sender, EventArgs e)
 		{
 			Run(() => new ClientTestForm(SelectedDbFile, null).Show(this));
 		}
 
-		void AddDirectoryObject(bool isGroup)
+		private void AddDirectoryObject(bool isGroup)
 		{
 			Run(() =>
 			{
@@ -151,7 +151,7 @@ namespace Lanvadex.JaltenorUI
 			});
 		}
 
-		void GroupMembersButton_Click(object sender, EventArgs e)
+		private void GroupMembersButton_Click(object sender, EventArgs e)
 		{
 			Run(() =>
 			{
@@ -175,7 +175,7 @@ namespace Lanvadex.JaltenorUI
 			});
 		}
 
-		string RequireDbFile()
+		private string RequireDbFile()
 		{
 			if (SelectedDbFile == null || MyDatabase.Instance == null)
 			{
@@ -184,7 +184,7 @@ namespace Lanvadex.JaltenorUI
 			return SelectedDbFile;
 		}
 
-		void InitializeComponent()
+		private void InitializeComponent()
 		{
 			ServerTextBox = new TextBox { Location = new Point(110, 12), Width = 250, Name = "ServerTextBox" };
 			DatabaseTextBox = new TextBox { Location = new Point(110, 40), Width = 250, Name = "DatabaseTextBox" };

@@ -10,14 +10,14 @@ namespace Lanvadex.JaltenorUI.ClientTest.LanvadexDialogs
 	/// </summary>
 	public class LanvadexSync : Form
 	{
-		readonly string _dbPath;
-		TextBox ServerUrlTextBox;
-		TextBox DbFileTextBox;
-		TextBox UserTextBox;
-		TextBox PasswordTextBox;
-		Label ErrorLabel;
-		Button SyncButton;
-		Button CancelSyncButton;
+		private readonly string _dbPath;
+		private TextBox ServerUrlTextBox;
+		private TextBox DbFileTextBox;
+		private TextBox UserTextBox;
+		private TextBox PasswordTextBox;
+		private Label ErrorLabel;
+		private Button SyncButton;
+		private Button CancelSyncButton;
 
 		public LanvadexSync(string dbPath, string dbfile)
 		{
@@ -31,7 +31,7 @@ namespace Lanvadex.JaltenorUI.ClientTest.LanvadexDialogs
 		/// </summary>
 		public string SyncedDbFile { get; private set; }
 
-		void SyncButton_Click(object sender, EventArgs e)
+		private void SyncButton_Click(object sender, EventArgs e)
 		{
 			string url = ServerUrlTextBox.Text.Trim();
 			string dbfile = DbFileTextBox.Text.Trim();
@@ -56,7 +56,7 @@ namespace Lanvadex.JaltenorUI.ClientTest.LanvadexDialogs
 			Close();
 		}
 
-		void InitializeComponent()
+		private void InitializeComponent()
 		{
 			ServerUrlTextBox = new TextBox { Location = new Point(110, 12), Width = 260, Name = "ServerUrlTextBox" };
 			DbFileTextBox = new TextBox { Location = new Point(110, 40), Width = 260, Name = "DbFileTextBox" };

@@ -13,17 +13,17 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 	/// </summary>
 	internal class HostTable : IZHostTable
 	{
-		readonly SqlServerDatabase _db;
-		int _objectId;
-		string _name;
-		string _schema;
-		string _preparedDbFile;
-		DataTable _allColumns;
-		List<string> _warnings;
-		List<string> _errors;
-		List<string> _schemaIssues;
+		private readonly SqlServerDatabase _db;
+		private int _objectId;
+		private string _name;
+		private string _schema;
+		private string _preparedDbFile;
+		private DataTable _allColumns;
+		private List<string> _warnings;
+		private List<string> _errors;
+		private List<string> _schemaIssues;
 
-		const string ColumnsSql = @"SELECT c.column_id, c.name AS column_name, TYPE_NAME(c.user_type_id) AS user_type_name,
+		private const string ColumnsSql = @"SELECT c.column_id, c.name AS column_name, TYPE_NAME(c.user_type_id) AS user_type_name,
 	c.system_type_id, c.user_type_id, c.max_length, c.precision, c.scale, c.is_nullable, c.is_identity,
 	dc.[definition] AS default_value,
 	CAST(CASE WHEN EXISTS(SELECT * FROM sys.indexes i JOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id
@@ -33,7 +33,7 @@ LEFT JOIN sys.default_constraints dc ON dc.parent_object_id = c.object_id AND dc
 WHERE c.object_id = @object_id
 ORDER BY c.column_id";
 
-		HostTable(SqlServerDatabase db)
+		private HostTable(SqlServerDatabase db)
 		{
 			_db = db;
 		}
@@ -56,7 +56,7 @@ ORDER BY c.column_id";
 			return ht;
 		}
 
-		void Load(string where, object key)
+		private void Load(string where, object key)
 		{
 			var conn = _db.SqlServerConnection;
 			using (var cmd = conn.CreateCommand())
@@ -86,7 +86,7 @@ ORDER BY c.column_id";
 			_allColumns = Query(ColumnsSql, _objectId);
 		}
 
-		DataTable Query(string sql, object value, string parameter = "@object_id")
+		private DataTable Query(string sql, object value, string parameter = "@object_id")
 		{
 			var dt = new DataTable();
 			using (var cmd = _db.SqlServerConnection.CreateCommand())
@@ -98,7 +98,7 @@ ORDER BY c.column_id";
 			return dt;
 		}
 
-		DataTable Rows(Func<DataRow, bool> which)
+		private DataTable Rows(Func<DataRow, bool> which)
 		{
 			var dt = _allColumns.Clone();
 			foreach (DataRow r in _allColumns.Rows)
@@ -108,7 +108,7 @@ ORDER BY c.column_id";
 			return dt;
 		}
 
-		static bool IsPkey(DataRow r)
+		private static bool IsPkey(DataRow r)
 		{
 			return (bool)r["is_pkey"];
 		}
@@ -130,12 +130,12 @@ ORDER BY c.column_id";
 		/// </summary>
 		public DataTable UnpreparedColumns { get { return Rows(IsUnprepared); } }
 
-		bool IsUnprepared(DataRow r)
+		private bool IsUnprepared(DataRow r)
 		{
 			return Prepared && !IsPkey(r) && _db.ColumnIsUnprepared(_preparedDbFile, _objectId, (string)r["column_name"]);
 		}
 
-		bool CanBeSynced(DataRow r, out string message)
+		private bool CanBeSynced(DataRow r, out string message)
 		{
 			return ColumnCanBeSynced((byte)r["system_type_id"], (byte)r["precision"], (byte)r["scale"], (short)r["max_length"], out message);
 		}
@@ -185,7 +185,7 @@ ORDER BY c.column_id";
 			}
 		}
 
-		void CheckCompatibility()
+		private void CheckCompatibility()
 		{
 			if (_errors != null) return;
 			_errors = new List<string>();
@@ -290,12 +290,12 @@ ORDER BY c.column_id";
 			return string.Join(separator ?? ", ", defs);
 		}
 
-		static string Quote(string name)
+		private static string Quote(string name)
 		{
 			return "[" + name.Replace("]", "]]") + "]";
 		}
 
-		string OldTableName(string dbfile)
+		private string OldTableName(string dbfile)
 		{
 			return string.Format("[lanvadex].[{0}$z$old${1}]", dbfile, _objectId);
 		}
@@ -361,7 +361,7 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 			return tableIds.Count > 0;
 		}
 
-		IEnumerable<int> ReferencedTables()
+		private IEnumerable<int> ReferencedTables()
 		{
 			return GetOutboundForeignKeys().Rows.Cast<DataRow>().Select(r => (int)r["ReferencedTableObjID"]).Where(id => id != _objectId).Distinct();
 		}
@@ -403,7 +403,7 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 			return whyNot.Count == 0;
 		}
 
-		string PkeyList()
+		private string PkeyList()
 		{
 			return string.Join(", ", PkeyColumns.Rows.Cast<DataRow>().Select(r => Quote((string)r["column_name"])));
 		}
@@ -462,7 +462,7 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 		/// <summary>
 		/// Rebuilds the table's triggers from its synced copy in that DB file.
 		/// </summary>
-		string UpdateSchemaScript(string dbFileName)
+		private string UpdateSchemaScript(string dbFileName)
 		{
 			return string.Format("DECLARE @old_tbl_id int = OBJECT_ID(N'{0}');\nEXEC lanvadex.UpdateSchema N'{1}', N'{2}', N'{3}', N'{4}', @old_tbl_id;\nGO\n", Util.EscapeSqlString(OldTableName(dbFileName)), Util.EscapeSqlString(_schema), Util.EscapeSqlString(_name), dbFileName, _objectId);
 		}
@@ -480,7 +480,7 @@ ORDER BY s.[name], t.[name], fk.[name]", _objectId);
 		/// <summary>
 		/// Adds the column to, or drops it from, the synced copy, then rebuilds the triggers.
 		/// </summary>
-		bool ChangeSyncedColumn(string column_name, bool start, out string errors)
+		private bool ChangeSyncedColumn(string column_name, bool start, out string errors)
 		{
 			errors = null;
 			DataRow row = _allColumns.Rows.Cast<DataRow>().FirstOrDefault(r => string.Equals((string)r["column_name"], column_name, StringComparison.OrdinalIgnoreCase));

@@ -111,7 +111,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			UpdateState();
 		}
 
-		static SqlCommand NewCommand(ZSqlServerConn conn, string sql, params string[] parameters)
+		private static SqlCommand NewCommand(ZSqlServerConn conn, string sql, params string[] parameters)
 		{
 			var cmd = conn.CreateCommand();
 			cmd.CommandText = sql;

@@ -14,19 +14,19 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 	/// </summary>
 	internal class SqlServerMigration : ZMigration
 	{
-		readonly ZPrimaryDatabase _sourcePrimary;
-		readonly ZPrimaryDatabase _targetPrimary;
-		readonly SqlServerDatabase _source;
-		readonly SqlServerDatabase _target;
-		readonly string _dbfile;
-		readonly string _targetDbfile;
-		readonly List<string> _warnings = new List<string>();
-		readonly List<string> _errors = new List<string>();
-		readonly Dictionary<int, int> _tableMap = new Dictionary<int, int>();
+		private readonly ZPrimaryDatabase _sourcePrimary;
+		private readonly ZPrimaryDatabase _targetPrimary;
+		private readonly SqlServerDatabase _source;
+		private readonly SqlServerDatabase _target;
+		private readonly string _dbfile;
+		private readonly string _targetDbfile;
+		private readonly List<string> _warnings = new List<string>();
+		private readonly List<string> _errors = new List<string>();
+		private readonly Dictionary<int, int> _tableMap = new Dictionary<int, int>();
 		/// <summary>
 		/// For each prepared source table, its column ids mapped to the target's by column name.
 		/// </summary>
-		readonly Dictionary<int, Dictionary<int, int>> _columnMaps = new Dictionary<int, Dictionary<int, int>>();
+		private readonly Dictionary<int, Dictionary<int, int>> _columnMaps = new Dictionary<int, Dictionary<int, int>>();
 
 		internal SqlServerMigration(ZPrimaryDatabase sourcePrimary, ZDatabase sourceDB, ZPrimaryDatabase targetPrimary, ZDatabase targetDB, string dbfilename, string targetDBFilename)
 		{
@@ -56,7 +56,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			get { return AuthSources().SelectMany(a => new[] { a.UserTable, a.GroupTable }).Distinct().ToList(); }
 		}
 
-		List<DatabaseAuthSource> AuthSources()
+		private List<DatabaseAuthSource> AuthSources()
 		{
 			var list = new List<DatabaseAuthSource>();
 			string scheme = _sourcePrimary.GetDefaultScheme(_dbfile);
@@ -117,13 +117,13 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// None when the file lives in the target primary's database, "zssdb:" and the database on
 		/// the same server, else the target's own connection string.
 		/// </summary>
-		string TargetConnectString()
+		private string TargetConnectString()
 		{
 			if (_targetPrimary.SameDatabase(_target)) return null;
 			return _targetPrimary.SameHost(_target) ? "zssdb:" + _target.Database : _target.ConnectionString;
 		}
 
-		void PrepareTables()
+		private void PrepareTables()
 		{
 			foreach (DataRow r in _source.GetPreparedTables(_dbfile).Rows)
 			{
@@ -150,12 +150,12 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			}
 		}
 
-		object MapTable(object tblId)
+		private object MapTable(object tblId)
 		{
 			return tblId == DBNull.Value ? DBNull.Value : _tableMap.TryGetValue((int)tblId, out int id) ? (object)id : null;
 		}
 
-		DataTable Select(SqlServerDatabase db, string sql)
+		private DataTable Select(SqlServerDatabase db, string sql)
 		{
 			var dt = new DataTable();
 			db.SqlServerConnection.RunCmd(cmd =>
@@ -166,7 +166,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			return dt;
 		}
 
-		void CopyPermissions()
+		private void CopyPermissions()
 		{
 			ProgressUpdate("Copying permissions");
 			var cmd = _target.SqlServerConnection.CreateCommand();
@@ -190,7 +190,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// A filter's tables are keyed by object id; tables that were not prepared on the target
 		/// are dropped from it.
 		/// </summary>
-		void CopyFilters()
+		private void CopyFilters()
 		{
 			ProgressUpdate("Copying filters");
 			var ids = new Dictionary<long, long>();
@@ -229,7 +229,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// <summary>
 		/// The excluded columns of a filtered table are keyed by column id, mapped by column name.
 		/// </summary>
-		JToken MapColumns(int sourceTable, JToken table)
+		private JToken MapColumns(int sourceTable, JToken table)
 		{
 			var cols = table["cols"] as JObject;
 			if (cols == null) return table;
@@ -246,7 +246,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			return table;
 		}
 
-		Dictionary<int, int> ColumnMap(int sourceTable, IZHostTable targetTable)
+		private Dictionary<int, int> ColumnMap(int sourceTable, IZHostTable targetTable)
 		{
 			var targetCols = targetTable.AllColumns.Rows.Cast<DataRow>().ToDictionary(r => (string)r["column_name"], r => (int)r["column_id"], StringComparer.OrdinalIgnoreCase);
 			var map = new Dictionary<int, int>();
@@ -260,7 +260,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			return map;
 		}
 
-		void CopyRules()
+		private void CopyRules()
 		{
 			ProgressUpdate("Copying conflict rules");
 			foreach (var pair in _tableMap)
@@ -310,7 +310,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// Copies the rows of the user and group tables that the scheme points to; FuzzPasswords
 		/// gives each user a fresh random password instead of the source's.
 		/// </summary>
-		void CopyUsers()
+		private void CopyUsers()
 		{
 			foreach (var auth in AuthSources())
 			{
