@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using Lanvadex.JaltenorLib;
 using Lanvadex.JaltenorLib.DB;
@@ -106,6 +107,20 @@ namespace Lanvadex.Tests
 
 			Assert.False(migration.Migrate());
 			Assert.Contains("lower-case letter", Assert.Single(migration.Errors));
+		}
+
+		[Fact]
+		public void ColumnsThatTheTriggerCannotCarryAreNotSynced()
+		{
+			var table = (HostTable)FormatterServices.GetUninitializedObject(typeof(HostTable));
+			foreach (var type in new[] { MsSqlSystemType.timestamp, MsSqlSystemType.text, MsSqlSystemType.ntext, MsSqlSystemType.image })
+			{
+				Assert.False(table.ColumnCanBeSynced((byte)type, 0, 0, 16, out string message), type.ToString());
+				Assert.NotNull(message);
+			}
+			Assert.False(table.ColumnCanBeSynced((byte)MsSqlSystemType.sql_decimal, 19, 2, 9, out string tooPrecise));
+			Assert.True(table.ColumnCanBeSynced((byte)MsSqlSystemType.sql_decimal, 18, 2, 9, out string none));
+			Assert.True(table.ColumnCanBeSynced((byte)MsSqlSystemType.varbinary, 0, 0, -1, out none));
 		}
 
 		[Fact]

@@ -234,6 +234,16 @@ ORDER BY c.column_id";
 				message = "Precisions greater than 18 are unsupported by Lanvadex.";
 				return false;
 			}
+			if (t == MsSqlSystemType.timestamp)
+			{
+				message = "A rowversion (timestamp) column can't be given a value.";
+				return false;
+			}
+			if (t == MsSqlSystemType.text || t == MsSqlSystemType.ntext || t == MsSqlSystemType.image)
+			{
+				message = "A trigger can't read text, ntext or image columns.";
+				return false;
+			}
 			return true;
 		}
 

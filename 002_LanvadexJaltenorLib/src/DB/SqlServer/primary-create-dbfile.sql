@@ -25,3 +25,13 @@ IF OBJECT_ID(N'[lanvadex].[kv]', 'U') IS NULL
 		[value] nvarchar(max) NULL
 	);
 GO
+IF OBJECT_ID(N'[lanvadex].[log]', 'U') IS NULL
+	CREATE TABLE [lanvadex].[log] (
+		[id] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
+		[ts] datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),
+		[dbfile] sysname NULL,
+		[msg] nvarchar(max) NULL,
+		[txid] bigint NOT NULL CONSTRAINT CK__log__txid__gte_zero CHECK ([txid] >= 0) CONSTRAINT DF__log__txid DEFAULT (0),
+		[txid_r] bigint NOT NULL CONSTRAINT CK__log__txid_r__gte_zero CHECK ([txid_r] >= 0) CONSTRAINT DF__log__txid_r DEFAULT (0)
+	);
+GO

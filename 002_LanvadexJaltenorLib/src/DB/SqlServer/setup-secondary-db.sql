@@ -1,5 +1,5 @@
--- The objects that every DB file of a database shares: the lanvadex schema, the rule and log
--- tables, and the routines. Safe to run again: tables are created when missing, routines anew.
+-- The objects that every DB file of a database shares: the lanvadex schema, the rule tables,
+-- and the routines. Safe to run again: tables are created when missing, routines anew.
 IF SCHEMA_ID(N'lanvadex') IS NULL EXEC (N'CREATE SCHEMA [lanvadex]');
 GO
 IF OBJECT_ID(N'[lanvadex].[rules_record]', 'U') IS NULL
@@ -21,15 +21,6 @@ IF OBJECT_ID(N'[lanvadex].[rules_column]', 'U') IS NULL
 		[tbl_id] int NOT NULL,
 		[col_id] int NULL,
 		[act] int NOT NULL
-	);
-IF OBJECT_ID(N'[lanvadex].[log]', 'U') IS NULL
-	CREATE TABLE [lanvadex].[log] (
-		[id] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
-		[ts] datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),
-		[dbfile] sysname NULL,
-		[msg] nvarchar(max) NULL,
-		[txid] bigint NOT NULL CONSTRAINT CK__log__txid__gte_zero CHECK ([txid] >= 0) CONSTRAINT DF__log__txid DEFAULT (0),
-		[txid_r] bigint NOT NULL CONSTRAINT CK__log__txid_r__gte_zero CHECK ([txid_r] >= 0) CONSTRAINT DF__log__txid_r DEFAULT (0)
 	);
 GO
 IF OBJECT_ID(N'[lanvadex].[GetLenPrecisionScale]', 'FN') IS NOT NULL DROP FUNCTION [lanvadex].[GetLenPrecisionScale];
