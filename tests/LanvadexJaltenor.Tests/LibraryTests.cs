@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using Lanvadex.JaltenorLib;
@@ -107,6 +109,25 @@ namespace Lanvadex.Tests
 
 			Assert.False(migration.Migrate());
 			Assert.Contains("lower-case letter", Assert.Single(migration.Errors));
+		}
+
+		[Fact]
+		public void MigrationMapsTheTablesAndColumnsOfAStoredFilter()
+		{
+			var primary = ZPrimaryDatabase.Create(DbImplType.SqlServer, ConnectionString, ScriptDir);
+			var db = ZDatabase.Create(DbImplType.SqlServer, primary, ConnectionString, ScriptDir);
+			var migration = ZMigration.Create(DbImplType.SqlServer, primary, db, primary, db, "sales");
+			var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+			var tableMap = (Dictionary<int, int>)typeof(SqlServerMigration).GetField("_tableMap", flags).GetValue(migration);
+			var columnMaps = (Dictionary<int, Dictionary<int, int>>)typeof(SqlServerMigration).GetField("_columnMaps", flags).GetValue(migration);
+			tableMap[101] = 201;
+			columnMaps[101] = new Dictionary<int, int> { { 2, 5 } };
+			var mapFilter = typeof(SqlServerMigration).GetMethod("MapFilter", flags);
+
+			// Table 102 was not prepared in the target, and column 3 is not in the target's table.
+			string stored = "{\"compat_level\":1,\"tbls\":{\"101\":{\"exclude\":false,\"where\":\"a > 1\",\"cols\":{\"2\":{\"exclude\":true},\"3\":{\"exclude\":true}}},\"102\":{\"exclude\":true}}}";
+			Assert.Equal("{\"compat_level\":1,\"tbls\":{\"201\":{\"exclude\":false,\"where\":\"a > 1\",\"cols\":{\"5\":{\"exclude\":true}}}}}", mapFilter.Invoke(migration, new object[] { stored }));
+			Assert.Equal("", mapFilter.Invoke(migration, new object[] { "" }));
 		}
 
 		[Fact]

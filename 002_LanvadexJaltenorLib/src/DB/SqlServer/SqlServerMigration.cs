@@ -123,30 +123,66 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			return _targetPrimary.SameHost(_target) ? "zssdb:" + _target.Database : _target.ConnectionString;
 		}
 
+		/// <summary>
+		/// A table can be prepared only after the tables it refers to, so the tables left are gone
+		/// over again for as long as a pass prepares one.
+		/// </summary>
 		private void PrepareTables()
 		{
-			foreach (DataRow r in _source.GetPreparedTables(_dbfile).Rows)
+			var left = _source.GetPreparedTables(_dbfile).Rows.Cast<DataRow>().ToList();
+			var whyNots = new Dictionary<DataRow, List<string>>();
+			bool preparedOne = true;
+			while (preparedOne)
 			{
-				string name = (string)r["fullname"];
-				ProgressUpdate(string.Format("Preparing {0}", name));
-				IZHostTable table;
-				try
+				preparedOne = false;
+				foreach (DataRow r in left.ToList())
 				{
-					table = _target.GetHostTable(name);
+					string name = (string)r["fullname"];
+					IZHostTable table;
+					try
+					{
+						table = _target.GetHostTable(name);
+					}
+					catch (DrasanexManagerException)
+					{
+						_warnings.Add(string.Format("The table {0} does not exist in the target.", name));
+						left.Remove(r);
+						continue;
+					}
+					if (!table.CanBePrepared(_targetDbfile, out List<string> whyNot))
+					{
+						whyNots[r] = whyNot;
+						continue;
+					}
+					ProgressUpdate(string.Format("Preparing {0}", name));
+					_target.ExecuteBatchSql(table.GetPrepareSqlScript(_targetDbfile));
+					_tableMap[(int)r["object_id"]] = table.ObjectId;
+					_columnMaps[(int)r["object_id"]] = ColumnMap((int)r["object_id"], table);
+					StopColumnsNotSynced((int)r["object_id"], table.ObjectId);
+					left.Remove(r);
+					preparedOne = true;
 				}
-				catch (DrasanexManagerException)
+			}
+			foreach (DataRow r in left)
+			{
+				_warnings.Add(string.Format("The table {0} can't be prepared: {1}", r["fullname"], string.Join(" ", whyNots[r])));
+			}
+		}
+
+		/// <summary>
+		/// The columns that the source had stopped syncing are stopped in the target too.
+		/// </summary>
+		private void StopColumnsNotSynced(int sourceTable, int targetTable)
+		{
+			var target = _target.GetHostTable(targetTable);
+			var notSynced = new HashSet<string>(target.UnpreparedColumns.Rows.Cast<DataRow>().Select(c => (string)c["column_name"]), StringComparer.OrdinalIgnoreCase);
+			foreach (DataRow c in _source.GetHostTable(sourceTable).UnpreparedColumns.Rows)
+			{
+				string column = (string)c["column_name"];
+				if (!notSynced.Contains(column) && !target.StopSyncingColumn(column, out string errors))
 				{
-					_warnings.Add(string.Format("The table {0} does not exist in the target.", name));
-					continue;
+					_warnings.Add(string.Format("The column {0} of {1} can't be stopped syncing: {2}", column, target.Name, errors));
 				}
-				if (!table.CanBePrepared(_targetDbfile, out List<string> whyNot))
-				{
-					_warnings.Add(string.Format("The table {0} can't be prepared: {1}", name, string.Join(" ", whyNot)));
-					continue;
-				}
-				_target.ExecuteBatchSql(table.GetPrepareSqlScript(_targetDbfile));
-				_tableMap[(int)r["object_id"]] = table.ObjectId;
-				_columnMaps[(int)r["object_id"]] = ColumnMap((int)r["object_id"], table);
 			}
 		}
 
@@ -198,17 +234,8 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			insert.CommandText = string.Format("INSERT INTO [lanvadex].[{0}$t$f] ([filter]) VALUES (@filter); SELECT CAST(SCOPE_IDENTITY() AS bigint);", _targetDbfile);
 			foreach (DataRow r in Select(_source, string.Format("SELECT [id], [filter] FROM [lanvadex].[{0}$t$f]", _dbfile)).Rows)
 			{
-				var source = JObject.Parse((string)r["filter"]);
-				var mapped = new JObject();
-				foreach (var p in source.Properties())
-				{
-					if (int.TryParse(p.Name, out int id) && _tableMap.TryGetValue(id, out int targetId))
-					{
-						mapped[targetId.ToString()] = MapColumns(id, p.Value);
-					}
-				}
 				insert.Parameters.Clear();
-				insert.Parameters.AddWithValue("@filter", mapped.ToString(Newtonsoft.Json.Formatting.None));
+				insert.Parameters.AddWithValue("@filter", MapFilter((string)r["filter"]));
 				ids[(long)r["id"]] = (long)_target.SqlServerConnection.ExecuteScalar(insert);
 			}
 
@@ -224,6 +251,36 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				link.Parameters.AddWithValue("@priority", r["priority"]);
 				_target.SqlServerConnection.ExecuteNonQuery(link);
 			}
+		}
+
+		/// <summary>
+		/// A stored filter is {"compat_level":1,"tbls":{"object id":{...}}}, as ZFilter.ToJSON
+		/// writes it; one that isn't a JSON object is copied as it is.
+		/// </summary>
+		private string MapFilter(string stored)
+		{
+			JObject filter;
+			try
+			{
+				filter = JObject.Parse(stored);
+			}
+			catch (Newtonsoft.Json.JsonReaderException)
+			{
+				return stored;
+			}
+			if (filter["tbls"] is JObject tables)
+			{
+				var mapped = new JObject();
+				foreach (var p in tables.Properties())
+				{
+					if (int.TryParse(p.Name, out int id) && _tableMap.TryGetValue(id, out int targetId))
+					{
+						mapped[targetId.ToString()] = MapColumns(id, p.Value);
+					}
+				}
+				filter["tbls"] = mapped;
+			}
+			return filter.ToString(Newtonsoft.Json.Formatting.None);
 		}
 
 		/// <summary>
