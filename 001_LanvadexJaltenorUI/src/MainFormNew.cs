@@ -3,6 +3,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Lanvadex.JaltenorLib;
 using Lanvadex.JaltenorLib.DB;
@@ -96,6 +97,11 @@ namespace Lanvadex.JaltenorUI
 				var primary = ZPrimaryDatabase.Create(DbImplType.SqlServer,
 					string.Format("Server={0};Database={1};{2};TrustServerCertificate=True", ServerTextBox.Text.Trim(), DatabaseTextBox.Text.Trim(), login));
 				primary.Open();
+				DataTable dbfiles = primary.GetAllDbFiles();
+				if (dbfiles == null)
+				{
+					throw new DrasanexManagerException(string.Format("The database {0} holds no DB files, so it isn't a primary database.", DatabaseTextBox.Text.Trim()));
+				}
 				MyDatabase.PrimaryDB = primary;
 
 				ConnectionHistory.LastPrimaryServer = ServerTextBox.Text.Trim();
@@ -103,7 +109,7 @@ namespace Lanvadex.JaltenorUI
 				Properties.Settings.Default.Save();
 
 				string last = ConnectionHistory.LastDBFile;
-				foreach (DataRow row in primary.GetAllDbFiles().Rows)
+				foreach (DataRow row in dbfiles.Rows)
 				{
 					DbFileListBox.Items.Add(row["name"].ToString());
 				}
@@ -133,22 +139,40 @@ namespace Lanvadex.JaltenorUI
 			Run(() => new ClientTestForm(SelectedDbFile, null).Show(this));
 		}
 
+		/// <summary>
+		/// With a name in the name box, edits that directory user or group; without, adds one.
+		/// </summary>
 		private void AddDirectoryObject(bool isGroup)
 		{
 			Run(() =>
 			{
-				var authSource = AuthenticationSourceHelpers.AuthSourceForDBFile(RequireDbFile());
+				string dbfile = RequireDbFile();
+				string name = GroupTextBox.Text.Trim();
+				var authSource = AuthenticationSourceHelpers.AuthSourceForDBFile(dbfile);
 				var ad = authSource as ActiveDirectoryAuthSource;
 				if (ad == null)
 				{
 					MessageBox.Show(this, "The DB file's users are not in Active Directory: " + authSource.Description(), Text);
 					return;
 				}
-				using (var form = new ADModForm(ad, null, isGroup))
+				using (var form = new ADModForm(ad, name.Length == 0 ? null : name, isGroup))
 				{
+					if (isGroup) form.Priority = GroupPriority(dbfile, name);
 					form.ShowDialog(this);
 				}
 			});
+		}
+
+		/// <summary>
+		/// A group already in the DB file keeps its priority; a new one comes after the others.
+		/// </summary>
+		private int GroupPriority(string dbfile, string group)
+		{
+			var rows = MyDatabase.Instance.GetGroupPriorities(dbfile).Rows.Cast<DataRow>().Where(r => r["priority"] != DBNull.Value).ToList();
+			string who = ZACL.UiToDbGroupname(group);
+			DataRow existing = rows.FirstOrDefault(r => string.Equals((string)r["who"], who, StringComparison.OrdinalIgnoreCase));
+			if (existing != null) return (int)existing["priority"];
+			return rows.Count == 0 ? 0 : rows.Max(r => (int)r["priority"]) + 1;
 		}
 
 		private void GroupMembersButton_Click(object sender, EventArgs e)
@@ -162,6 +186,15 @@ namespace Lanvadex.JaltenorUI
 					MessageBox.Show(this, "Group members can be edited for a group name of a DB file whose users are in a database.", Text);
 					return;
 				}
+				var states = authSource.CheckAuthTables();
+				if (states.HasFlag(DatabaseAuthSource.TableStates.UserTableMissingError) || states.HasFlag(DatabaseAuthSource.TableStates.GroupTableMissingDisable))
+				{
+					string missing = states.HasFlag(DatabaseAuthSource.TableStates.UserTableMissingError) ? authSource.UserTable : authSource.GroupTable;
+					MessageBox.Show(this, string.Format("The table {0} does not exist in the DB file \"{1}\".", missing, authSource.UserDBFile), Text);
+					return;
+				}
+				if (states.HasFlag(DatabaseAuthSource.TableStates.UserTableMissingCreate)) authSource.UserDatabase.CreateUserTable();
+				if (states.HasFlag(DatabaseAuthSource.TableStates.GroupTableMissingCreate)) authSource.UserDatabase.CreateGroupTable();
 				var permissions = MyDatabase.Instance.GetGroupPermissions(authSource, group);
 				using (var form = new GroupMembershipForm(authSource, permissions))
 				{
@@ -193,10 +226,10 @@ namespace Lanvadex.JaltenorUI
 			ConnectButton = new Button { Text = "&Connect", Location = new Point(370, 94), Width = 90, Name = "ConnectButton" };
 			DbFileListBox = new ListBox { Location = new Point(12, 150), Size = new Size(348, 160), Name = "DbFileListBox" };
 			TestClientButton = new Button { Text = "&Test Client", Location = new Point(370, 150), Width = 130, Name = "TestClientButton" };
-			AddUserButton = new Button { Text = "Add AD &User", Location = new Point(370, 180), Width = 130, Name = "AddUserButton" };
-			AddGroupButton = new Button { Text = "Add AD &Group", Location = new Point(370, 210), Width = 130, Name = "AddGroupButton" };
-			GroupTextBox = new TextBox { Location = new Point(370, 250), Width = 130, Name = "GroupTextBox" };
-			GroupMembersButton = new Button { Text = "Group &Members", Location = new Point(370, 276), Width = 130, Name = "GroupMembersButton" };
+			AddUserButton = new Button { Text = "Add/Edit AD &User", Location = new Point(370, 226), Width = 130, Name = "AddUserButton" };
+			AddGroupButton = new Button { Text = "Add/Edit AD &Group", Location = new Point(370, 254), Width = 130, Name = "AddGroupButton" };
+			GroupTextBox = new TextBox { Location = new Point(370, 200), Width = 130, Name = "GroupTextBox" };
+			GroupMembersButton = new Button { Text = "Group &Members", Location = new Point(370, 282), Width = 130, Name = "GroupMembersButton" };
 
 			ConnectButton.Click += ConnectButton_Click;
 			DbFileListBox.SelectedIndexChanged += DbFileListBox_SelectedIndexChanged;
@@ -211,7 +244,7 @@ namespace Lanvadex.JaltenorUI
 				new Label { Text = "SQL login:", Location = new Point(12, 71), AutoSize = true },
 				new Label { Text = "Password:", Location = new Point(12, 99), AutoSize = true },
 				new Label { Text = "DB files:", Location = new Point(12, 132), AutoSize = true },
-				new Label { Text = "Group:", Location = new Point(370, 234), AutoSize = true },
+				new Label { Text = "Name (empty: add new):", Location = new Point(370, 184), AutoSize = true },
 				ServerTextBox, DatabaseTextBox, LoginTextBox, PasswordTextBox, ConnectButton,
 				DbFileListBox, TestClientButton, AddUserButton, AddGroupButton, GroupTextBox, GroupMembersButton });
 			AcceptButton = ConnectButton;
