@@ -168,7 +168,8 @@ namespace Lanvadex.JaltenorUI
 		/// </summary>
 		private int GroupPriority(string dbfile, string group)
 		{
-			var rows = MyDatabase.Instance.GetGroupPriorities(dbfile).Rows.Cast<DataRow>().Where(r => r["priority"] != DBNull.Value).ToList();
+			// Every group's ACL row holds a priority: $t$a's check constraint requires one.
+			var rows = MyDatabase.Instance.GetGroupPriorities(dbfile).Rows.Cast<DataRow>().ToList();
 			string who = ZACL.UiToDbGroupname(group);
 			DataRow existing = rows.FirstOrDefault(r => string.Equals((string)r["who"], who, StringComparison.OrdinalIgnoreCase));
 			if (existing != null) return (int)existing["priority"];

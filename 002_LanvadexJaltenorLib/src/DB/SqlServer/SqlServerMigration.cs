@@ -157,8 +157,9 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 					ProgressUpdate(string.Format("Preparing {0}", name));
 					_target.ExecuteBatchSql(table.GetPrepareSqlScript(_targetDbfile));
 					_tableMap[(int)r["object_id"]] = table.ObjectId;
-					_columnMaps[(int)r["object_id"]] = ColumnMap((int)r["object_id"], table);
-					StopColumnsNotSynced((int)r["object_id"], table.ObjectId);
+					var source = _source.GetHostTable((int)r["object_id"]);
+					_columnMaps[source.ObjectId] = ColumnMap(source, table);
+					StopColumnsNotSynced(source, table.ObjectId);
 					left.Remove(r);
 					preparedOne = true;
 				}
@@ -172,11 +173,11 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// <summary>
 		/// The columns that the source had stopped syncing are stopped in the target too.
 		/// </summary>
-		private void StopColumnsNotSynced(int sourceTable, int targetTable)
+		private void StopColumnsNotSynced(IZHostTable sourceTable, int targetTable)
 		{
 			var target = _target.GetHostTable(targetTable);
 			var notSynced = new HashSet<string>(target.UnpreparedColumns.Rows.Cast<DataRow>().Select(c => (string)c["column_name"]), StringComparer.OrdinalIgnoreCase);
-			foreach (DataRow c in _source.GetHostTable(sourceTable).UnpreparedColumns.Rows)
+			foreach (DataRow c in sourceTable.UnpreparedColumns.Rows)
 			{
 				string column = (string)c["column_name"];
 				if (!notSynced.Contains(column) && !target.StopSyncingColumn(column, out string errors))
@@ -303,11 +304,11 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			return table;
 		}
 
-		private Dictionary<int, int> ColumnMap(int sourceTable, IZHostTable targetTable)
+		private Dictionary<int, int> ColumnMap(IZHostTable sourceTable, IZHostTable targetTable)
 		{
 			var targetCols = targetTable.AllColumns.Rows.Cast<DataRow>().ToDictionary(r => (string)r["column_name"], r => (int)r["column_id"], StringComparer.OrdinalIgnoreCase);
 			var map = new Dictionary<int, int>();
-			foreach (DataRow r in _source.GetHostTable(sourceTable).AllColumns.Rows)
+			foreach (DataRow r in sourceTable.AllColumns.Rows)
 			{
 				if (targetCols.TryGetValue((string)r["column_name"], out int id))
 				{
