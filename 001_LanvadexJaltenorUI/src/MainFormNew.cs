@@ -97,11 +97,6 @@ namespace Lanvadex.JaltenorUI
 				var primary = ZPrimaryDatabase.Create(DbImplType.SqlServer,
 					string.Format("Server={0};Database={1};{2};TrustServerCertificate=True", ServerTextBox.Text.Trim(), DatabaseTextBox.Text.Trim(), login));
 				primary.Open();
-				DataTable dbfiles = primary.GetAllDbFiles();
-				if (dbfiles == null)
-				{
-					throw new DrasanexManagerException(string.Format("The database {0} holds no DB files, so it isn't a primary database.", DatabaseTextBox.Text.Trim()));
-				}
 				MyDatabase.PrimaryDB = primary;
 
 				ConnectionHistory.LastPrimaryServer = ServerTextBox.Text.Trim();
@@ -109,7 +104,7 @@ namespace Lanvadex.JaltenorUI
 				Properties.Settings.Default.Save();
 
 				string last = ConnectionHistory.LastDBFile;
-				foreach (DataRow row in dbfiles.Rows)
+				foreach (DataRow row in primary.GetAllDbFiles().Rows)
 				{
 					DbFileListBox.Items.Add(row["name"].ToString());
 				}
