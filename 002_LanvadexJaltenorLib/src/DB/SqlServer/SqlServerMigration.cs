@@ -129,44 +129,45 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// </summary>
 		private void PrepareTables()
 		{
-			var left = _source.GetPreparedTables(_dbfile).Rows.Cast<DataRow>().ToList();
+			var left = new List<KeyValuePair<DataRow, IZHostTable>>();
+			foreach (DataRow r in _source.GetPreparedTables(_dbfile).Rows)
+			{
+				try
+				{
+					left.Add(new KeyValuePair<DataRow, IZHostTable>(r, _target.GetHostTable((string)r["fullname"])));
+				}
+				catch (DrasanexManagerException)
+				{
+					_warnings.Add(string.Format("The table {0} does not exist in the target.", r["fullname"]));
+				}
+			}
 			var whyNots = new Dictionary<DataRow, List<string>>();
 			bool preparedOne = true;
 			while (preparedOne)
 			{
 				preparedOne = false;
-				foreach (DataRow r in left.ToList())
+				foreach (var pair in left.ToList())
 				{
-					string name = (string)r["fullname"];
-					IZHostTable table;
-					try
-					{
-						table = _target.GetHostTable(name);
-					}
-					catch (DrasanexManagerException)
-					{
-						_warnings.Add(string.Format("The table {0} does not exist in the target.", name));
-						left.Remove(r);
-						continue;
-					}
+					DataRow r = pair.Key;
+					IZHostTable table = pair.Value;
 					if (!table.CanBePrepared(_targetDbfile, out List<string> whyNot))
 					{
 						whyNots[r] = whyNot;
 						continue;
 					}
-					ProgressUpdate(string.Format("Preparing {0}", name));
+					ProgressUpdate(string.Format("Preparing {0}", r["fullname"]));
 					_target.ExecuteBatchSql(table.GetPrepareSqlScript(_targetDbfile));
 					_tableMap[(int)r["object_id"]] = table.ObjectId;
 					var source = _source.GetHostTable((int)r["object_id"]);
 					_columnMaps[source.ObjectId] = ColumnMap(source, table);
 					StopColumnsNotSynced(source, table.ObjectId);
-					left.Remove(r);
+					left.Remove(pair);
 					preparedOne = true;
 				}
 			}
-			foreach (DataRow r in left)
+			foreach (var pair in left)
 			{
-				_warnings.Add(string.Format("The table {0} can't be prepared: {1}", r["fullname"], string.Join(" ", whyNots[r])));
+				_warnings.Add(string.Format("The table {0} can't be prepared: {1}", pair.Key["fullname"], string.Join(" ", whyNots[pair.Key])));
 			}
 		}
 
