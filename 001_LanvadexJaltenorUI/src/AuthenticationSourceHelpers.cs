@@ -32,9 +32,9 @@ namespace Lanvadex.JaltenorUI
                     if (Properties.Settings.Default.LastAuthSource != null &&
                         Properties.Settings.Default.LastAuthSource.ContainsKey(dbfile))
                     {
-                        // The database name is read from the same LastAuthSource entry that was
-                        // just matched against "Database".
-                        dbname = Properties.Settings.Default.LastAuthSource[dbfile];
+                        // The saved entry holds only the source's label; the users live in the
+                        // DB file itself.
+                        dbname = dbfile;
                     }
 
                     if (Properties.Settings.Default.LastUserTable != null &&
@@ -43,8 +43,7 @@ namespace Lanvadex.JaltenorUI
                         table = Properties.Settings.Default.LastUserTable[dbfile];
                     }
 
-                    // Lookup happens after both reads so dbname and table are settled first;
-                    // dbname may still be null here.
+                    // Lookup happens after both reads so dbname and table are settled first.
                     db = MyDatabase.PrimaryDB.GetDatabaseForDBFile(dbname);
 
                     return new JaltenorLib.DatabaseAuthSource(dbfile, db, dbname, table);
@@ -60,8 +59,8 @@ namespace Lanvadex.JaltenorUI
             }
             else
             {
-                // With no scheme and no saved choice, a database source is still built, and each
-                // setting that has no entry for this file stays null.
+                // With no scheme and no saved choice, a database source is still built on the DB
+                // file's own database, and each setting that has no entry for this file stays null.
                 ZDatabase db = null;
                 string dbname = null;
                 string table = null;
@@ -77,7 +76,7 @@ namespace Lanvadex.JaltenorUI
                     table = Properties.Settings.Default.LastUserTable[dbfile];
                 }
 
-                db = MyDatabase.PrimaryDB.GetDatabaseForDBFile(dbname);
+                db = MyDatabase.PrimaryDB.GetDatabaseForDBFile(dbname ?? dbfile);
 
                 return new JaltenorLib.DatabaseAuthSource(dbfile, db, dbname, table);
             }

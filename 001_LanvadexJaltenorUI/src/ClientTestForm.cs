@@ -525,7 +525,7 @@ namespace Lanvadex.JaltenorUI
 								string value = raw.sqlite3_column_text(st, i).utf8_to_string() ?? "NULL";
 								if (len > 24576)
 								{
-									value = $"{value.Substring(0, value.Length - "[...TRUNCATED]".Length)}{"[...TRUNCATED]"}";
+									value = $"{value.Substring(0, Math.Min(value.Length, 24576) - "[...TRUNCATED]".Length)}{"[...TRUNCATED]"}";
 								}
 
 								dataGridView1.Rows[dgvIndex].Cells[totalColAdded].Value = value;

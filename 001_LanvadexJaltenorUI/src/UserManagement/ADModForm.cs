@@ -78,7 +78,7 @@ namespace Lanvadex.JaltenorUI.UserManagement
 
             // Set title
             if (!string.IsNullOrWhiteSpace(_objectName))
-                Text = $"Edit User: {_objectName}";
+                Text = _isGroup ? $"Edit Group: {_objectName}" : $"Edit User: {_objectName}";
             else if (_isGroup)
                 Text = "Add Group";
             else
