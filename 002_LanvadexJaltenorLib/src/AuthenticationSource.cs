@@ -323,7 +323,7 @@ namespace Lanvadex.JaltenorLib
         /// no server was reached.
         /// </summary>
         public bool CheckDomain(string domain) {
-            System.DirectoryServices.AccountManagement.PrincipalContext ctx = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, _domain);
+            using System.DirectoryServices.AccountManagement.PrincipalContext ctx = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, _domain);
             
             return (ctx.ConnectedServer != null);
         }
@@ -332,13 +332,14 @@ namespace Lanvadex.JaltenorLib
         /// Finds principals by exact Name in _domain; true when at least one matches.
         /// </summary>
         public bool UserExists(string username) {
-            var ctx = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, _domain);
-            var userPrincipal = new System.DirectoryServices.AccountManagement.UserPrincipal(ctx);
+            using var ctx = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, _domain);
+            using var userPrincipal = new System.DirectoryServices.AccountManagement.UserPrincipal(ctx);
             userPrincipal.Name = username;
 
-            var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher();
+            using var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher();
             searcher.QueryFilter = userPrincipal;
-            var resultsCount = searcher.FindAll().Count();
+            using var results = searcher.FindAll();
+            var resultsCount = results.Count();
 
             if (resultsCount > 0)
                 return true;
@@ -347,12 +348,13 @@ namespace Lanvadex.JaltenorLib
         }
 
         public bool GroupExists(string groupname) {
-            var ctx = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, _domain);
-            var groupPrincipal = new System.DirectoryServices.AccountManagement.GroupPrincipal(ctx);
+            using var ctx = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, _domain);
+            using var groupPrincipal = new System.DirectoryServices.AccountManagement.GroupPrincipal(ctx);
             groupPrincipal.Name = groupname;
-            var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher();
+            using var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher();
             searcher.QueryFilter = groupPrincipal;
-            var resultsCount = searcher.FindAll().Count();
+            using var results = searcher.FindAll();
+            var resultsCount = results.Count();
 
             if (resultsCount > 0)
                 return true;

@@ -16,8 +16,13 @@ namespace Lanvadex.JaltenorLib
 		}
 
 		public void ReadXml(XmlReader reader) {
+			// An empty wrapper has no end tag to look for: step past it.
+			if (reader.IsEmptyElement) {
+				reader.Read();
+				return;
+			}
 			// Stops at the end tag named after this type, so the wrapping element has to carry the
-			// class name. A Pair without a Name throws FormatException.
+			// class name, and steps past it. A Pair without a Name throws FormatException.
 			while (reader.Read() && (reader.NodeType != XmlNodeType.EndElement || reader.LocalName != this.GetType().Name)) {
 				var key = reader["Name"];
 				if (key == null) {
@@ -27,6 +32,7 @@ namespace Lanvadex.JaltenorLib
 				var value = reader["Value"];
 				this[key] = value;
 			}
+			reader.Read();
 		}
 
 		public void WriteXml(XmlWriter writer) {

@@ -81,8 +81,8 @@ namespace Lanvadex.JaltenorLib {
         }
 
         /// <summary>
-        /// Escapes only quote, tab, backslash and slash; other control characters such as newline
-        /// are copied as is. A null input throws.
+        /// Escapes quote, tab, backslash and slash, and writes other control characters such as
+        /// newline as \u escapes. A null input throws.
         /// </summary>
         public static string JsonEncode(string st)
         {
@@ -105,7 +105,10 @@ namespace Lanvadex.JaltenorLib {
                         sb.Append("\\/");
                         break;
                     default:
-                        sb.Append(ch);
+                        if (ch < ' ')
+                            sb.AppendFormat("\\u{0:x4}", (int)ch);
+                        else
+                            sb.Append(ch);
                         break;
                 }
             }

@@ -84,6 +84,23 @@ namespace Lanvadex.Tests
 			Assert.False(Util.ValidateDBFileName(" ", out reason));
 			Assert.Equal("O''Brien", Util.EscapeSqlString("O'Brien"));
 			Assert.Equal("a\\\"b\\/c\\\\", Util.JsonEncode("a\"b/c\\"));
+			Assert.Equal("a\\u000ab\\u000d", Util.JsonEncode("a\nb\r"));
+		}
+
+		[Fact]
+		public void StringDictionariesReadBackBesideOtherElements()
+		{
+			var first = new SerializableStringDictionary { { "oldhost|olddb", "sales" } };
+			var last = new SerializableStringDictionary { { "newhost|newdb", "hr" } };
+			var serializer = new System.Xml.Serialization.XmlSerializer(typeof(SerializableStringDictionary[]));
+			var xml = new StringWriter();
+			serializer.Serialize(xml, new[] { first, new SerializableStringDictionary(), last });
+
+			var read = (SerializableStringDictionary[])serializer.Deserialize(new StringReader(xml.ToString()));
+			Assert.Equal(3, read.Length);
+			Assert.Equal("sales", read[0]["oldhost|olddb"]);
+			Assert.Equal(0, read[1].Count);
+			Assert.Equal("hr", read[2]["newhost|newdb"]);
 		}
 
 		[Fact]

@@ -117,12 +117,11 @@ namespace Lanvadex.JaltenorLib.DB
             var list = new List<string>();
             if (targets != null)
                 list.AddRange(targets);
-            // list is filled, including "LanvadexConfig", but the loop below goes through targets
-            // only, so "LanvadexConfig" is never tried.
+            // "LanvadexConfig" is tried after the caller's targets.
             list.Add("LanvadexConfig");
             bool results = false;
-            if (targets != null) {
-                foreach (var db in targets) {
+            if (list.Count > 0) {
+                foreach (var db in list) {
                     if (db != null && db.Length > 0) {
                         try {
                             Connection.ChangeDatabase(db);

@@ -169,8 +169,8 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			{
 				int n1;
 				// note: TryParse handles all leading and trailing whitespace.
-				// note that we've already trimmed.
-				if (!int.TryParse(p1, out n1) || (n1 < 1))
+				// note that we've already trimmed. A lone scale, as in time(0), may be 0.
+				if (!int.TryParse(p1, out n1) || (n1 < (hasScale && !hasPrecision ? 0 : 1)))
 				{
 					throw new Common.DrasanexManagerException("Invalid length/precision: " + p1);
 				}

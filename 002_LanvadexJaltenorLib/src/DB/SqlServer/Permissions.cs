@@ -203,7 +203,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			if (groupname == null) return;
 
 			_cmdClearGroupMembership.Parameters["@groupname"].Value = groupname;
-			_conn.ExecuteNonQuery(_cmdClearGroupMembership);
+			_userConn.ExecuteNonQuery(_cmdClearGroupMembership);
 
 			if (_groupMembers != null)
 			{
@@ -211,7 +211,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				foreach (var username in _groupMembers)
 				{
 					_cmdMergeGroupMembership.Parameters["@username"].Value = username;
-					_conn.ExecuteNonQuery(_cmdMergeGroupMembership);
+					_userConn.ExecuteNonQuery(_cmdMergeGroupMembership);
 				}
 			}
 		}
@@ -220,7 +220,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		{
 			bool found = false;
 			_cmdCheckUser.Parameters["@name"].Value = username;
-			using (var reader = _conn.ExecuteReader(_cmdCheckUser))
+			using (var reader = _userConn.ExecuteReader(_cmdCheckUser))
 			{
 				while (reader.Read())
 				{
@@ -234,7 +234,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		{
 			_cmdCheckGroup.Parameters["@groupname"].Value = groupname;
 			// The cast assumes the command returns a non-null int count.
-			var found = (int)_conn.ExecuteScalar(_cmdCheckGroup);
+			var found = (int)_userConn.ExecuteScalar(_cmdCheckGroup);
 			return found > 0;
 		}
  
@@ -318,7 +318,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 
 						_cmdSaveUser.Parameters["@name"].Value = _who ?? username;
 						_cmdSaveUser.Parameters["@pass"].Value = BCrypt.Net.BCrypt.HashPassword(pass);
-						_conn.ExecuteNonQuery(_cmdSaveUser);
+						_userConn.ExecuteNonQuery(_cmdSaveUser);
 					}
 					else if (
 						(_who != "Anyone") &&
@@ -352,7 +352,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			catch 
 			{
 				myTx.Rollback();
-				if (extraUserTx != null) extraUserTx.Commit();
+				if (extraUserTx != null) extraUserTx.Rollback();
 				throw;
 			}
 		}

@@ -1071,10 +1071,11 @@ DEALLOCATE tbl_cursor; ", dbfilename);
             return new Filter(this, dbfile, id, JSON, authSource);
         }
         private List<ZFilter> _cachedFilters;
+        private string _cachedFiltersDbFile;
         public override List<ZFilter> GetAllFilters(string dbfile)
         {
             if (_currentlyCachingHostTables) {
-                if (_cachedFilters != null) {
+                if (_cachedFilters != null && _cachedFiltersDbFile == dbfile) {
                     return _cachedFilters;
                 }
             }
@@ -1083,6 +1084,7 @@ DEALLOCATE tbl_cursor; ", dbfilename);
 
             if (_currentlyCachingHostTables) {
                 _cachedFilters = filters;
+                _cachedFiltersDbFile = dbfile;
             }
 
             return filters;

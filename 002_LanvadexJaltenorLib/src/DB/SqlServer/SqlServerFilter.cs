@@ -58,6 +58,8 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 
 			if (trulyEmpty)
 				JSON = "{}";
+			else if (JSON == null)
+				JSON = this.ToJSON(Newtonsoft.Json.Formatting.None);
 
 			// The stored filter row is replaced rather than updated, so the id changes on every
 			// save; the user links below are rewritten against the new id.
@@ -68,9 +70,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			{
 				SqlCommand cmd = this._db.SqlServerConnection.CreateCommand();
 				cmd.Transaction = (SqlTransaction)tx;
-				// Only written when a table was dirty and serialized to non-blank text, or when
-				// nothing was filtered ("{}"). A dirty filter whose tables serialize to blank text
-				// keeps JSON null, so the old row is deleted above and no new one is inserted.
+				// Written on every save: the tables' filters, or "{}" when nothing is filtered.
 				cmd.CommandText = string.Format("INSERT INTO [lanvadex].[{0:s}$t$f] ([filter]) VALUES (@filter); SELECT SCOPE_IDENTITY();", this._dbfile.Replace("]", "]]"));
 				cmd.Parameters.AddWithValue("@filter", JSON);
 				this._id = Convert.ToInt64(cmd.ExecuteScalar());

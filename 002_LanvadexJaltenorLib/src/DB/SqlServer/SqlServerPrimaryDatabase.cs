@@ -281,7 +281,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			DataTable result = null;
 			if (DbFilesTableExists())
 			{
-				SqlCommand cmd = this._conn.CreateCommand();
+				using SqlCommand cmd = this._conn.CreateCommand();
 				if (IsOldDbfilesTable())
 				{
 					cmd.CommandText = "SELECT * FROM [lanvadex].[dbfiles] ORDER BY [name]";
@@ -291,7 +291,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 					// Rows are grouped by zssm_database when that column exists.
 					cmd.CommandText = "SELECT * FROM [lanvadex].[dbfiles] ORDER BY [zssm_database], [name]";
 				}
-				SqlDataAdapter da = new SqlDataAdapter(cmd);
+				using SqlDataAdapter da = new SqlDataAdapter(cmd);
 				result = new DataTable();
 				da.Fill(result);
 			}
@@ -728,9 +728,9 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		public override DataTable GetCredentials()
 		{
 			DataTable dt = new DataTable();
-			SqlCommand cmd = this._conn.CreateCommand();
+			using SqlCommand cmd = this._conn.CreateCommand();
 			cmd.CommandText = "SELECT * FROM [lanvadex].[credentials]";
-			SqlDataAdapter da = new SqlDataAdapter(cmd);
+			using SqlDataAdapter da = new SqlDataAdapter(cmd);
 			da.Fill(dt);
 			return dt;
 		}

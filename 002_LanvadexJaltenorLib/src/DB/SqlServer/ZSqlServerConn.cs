@@ -22,6 +22,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		private string _initialConnectionString;
 		private SqlConnection _conn;
 		private string _databaseName;
+		private SqlInfoMessageEventHandler _infoListeners;
 		#endregion
 
 		const string minSqlVersion = "10.50.0000";
@@ -73,6 +74,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
                         var csb = new SqlConnectionStringBuilder(_initialConnectionString);
                         csb.InitialCatalog = _databaseName;
                         _conn = new SqlConnection(csb.ToString());
+                        _conn.InfoMessage += _infoListeners;
                     }
 
                     _conn.Open();
@@ -181,7 +183,8 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			EnsureConnected();
 
 			// The name is recorded before switching so that any reconnect below uses the new
-			// catalog.
+			// catalog; a failed switch puts the previous name back.
+			string previousName = _databaseName;
 			_databaseName = databaseName;
 			try
 			{
@@ -199,7 +202,6 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				{
 					// Error 40508 means USE cannot switch databases on this server, so the
 					// connection is replaced with one opened on the target catalog.
-					// DatabaseChanged is not raised on this path.
 					try
 					{
 						var csb = new SqlConnectionStringBuilder(_initialConnectionString);
@@ -207,10 +209,16 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 
 						_conn.Dispose();
 						_conn = new SqlConnection(csb.ToString());
+						_conn.InfoMessage += _infoListeners;
 						_conn.Open();
+						if (DatabaseChanged != null)
+						{
+							DatabaseChanged();
+						}
 					}
 					catch (SqlException ex2)
 					{
+						_databaseName = previousName;
 						throw new ZDBException(ex2);
 					}
 				}
@@ -224,6 +232,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				}
 				else
 				{
+					_databaseName = previousName;
 					throw new ZDBException(ex);
 				}
 			}
@@ -475,7 +484,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			try
 			{
 				// Every statement gets the configured timeout; the retry after a reconnect reuses
-				// the same command as it was left.
+				// the same command on the new connection.
 				cmd.CommandTimeout = GetTimeoutValue();
 				return cmd.ExecuteNonQuery();
 			}
@@ -485,6 +494,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				{
 					try
 					{
+						cmd.Connection = _conn;
 						return cmd.ExecuteNonQuery();
 					}
 					catch (SqlException ex2)
@@ -512,6 +522,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				{
 					try
 					{
+						cmd.Connection = _conn;
 						return cmd.ExecuteScalar();
 					}
 					catch (SqlException ex2)
@@ -539,6 +550,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				{
 					try
 					{
+						cmd.Connection = _conn;
 						return cmd.ExecuteReader(behavior);
 					}
 					catch (SqlException ex2)
@@ -555,11 +567,13 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 
         internal void AddInfoListener(SqlInfoMessageEventHandler handler)
         {
+            _infoListeners += handler;
             _conn.InfoMessage += handler;
         }
 
         internal void RemoveInfoListener(SqlInfoMessageEventHandler handler)
         {
+            _infoListeners -= handler;
             _conn.InfoMessage -= handler;
         }
         #endregion
