@@ -120,16 +120,14 @@ namespace Lanvadex.JaltenorLib.DB
             // "LanvadexConfig" is tried after the caller's targets.
             list.Add("LanvadexConfig");
             bool results = false;
-            if (list.Count > 0) {
-                foreach (var db in list) {
-                    if (db != null && db.Length > 0) {
-                        try {
-                            Connection.ChangeDatabase(db);
-                            results = true;
-                            break;
-                        }
-                        catch { }
+            foreach (var db in list) {
+                if (db != null && db.Length > 0) {
+                    try {
+                        Connection.ChangeDatabase(db);
+                        results = true;
+                        break;
                     }
+                    catch { }
                 }
             }
 
