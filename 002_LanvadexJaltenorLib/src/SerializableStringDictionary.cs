@@ -24,6 +24,7 @@ namespace Lanvadex.JaltenorLib
 			// Stops at the end tag named after this type, so the wrapping element has to carry the
 			// class name, and steps past it. A Pair without a Name throws FormatException.
 			while (reader.Read() && (reader.NodeType != XmlNodeType.EndElement || reader.LocalName != this.GetType().Name)) {
+				if (reader.NodeType != XmlNodeType.Element) continue;
 				var key = reader["Name"];
 				if (key == null) {
 					throw new FormatException();

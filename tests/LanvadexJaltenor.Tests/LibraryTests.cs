@@ -101,6 +101,10 @@ namespace Lanvadex.Tests
 			Assert.Equal("sales", read[0]["oldhost|olddb"]);
 			Assert.Equal(0, read[1].Count);
 			Assert.Equal("hr", read[2]["newhost|newdb"]);
+
+			var indented = "\n<SerializableStringDictionary>\n  <Pair Name=\"h\" Value=\"x\" />\n</SerializableStringDictionary>";
+			var single = new System.Xml.Serialization.XmlSerializer(typeof(SerializableStringDictionary));
+			Assert.Equal("x", ((SerializableStringDictionary)single.Deserialize(System.Xml.XmlReader.Create(new StringReader(indented))))["h"]);
 		}
 
 		[Fact]
