@@ -109,9 +109,9 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				type = (byte)scalar;
 			}
 
-			bool hasLength, hasPrecision, hasScale, canBeMax, hasPart, canBeDouble;
+			bool hasLength, hasPrecision, hasScale, canBeMax, literalIsQuoted, canBeDouble;
 
-			SqlServerDatabase.GetMsSqlTypeDetails(this.SystemType, UserType, out hasLength, out canBeMax, out hasPrecision, out hasScale, out canBeDouble, out hasPart);
+			SqlServerDatabase.GetMsSqlTypeDetails(this.SystemType, UserType, out hasLength, out canBeMax, out hasPrecision, out hasScale, out canBeDouble, out literalIsQuoted);
 
 			// set some defaults for the type just in case it's not specified after the ( )
 			if (hasScale || hasPrecision || hasLength)

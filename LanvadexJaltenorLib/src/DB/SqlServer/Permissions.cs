@@ -197,7 +197,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 		/// Membership is replaced, not merged: all rows for the group are cleared first, then each
 		/// listed member is added back, so a null member list leaves the group empty.
 		/// </summary>
-		void CommitGroupMemership(string groupname)
+		void CommitGroupMembership(string groupname)
 		{
 			if (!this._isGroup) return;
 			if (groupname == null) return;
@@ -332,7 +332,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 							// with views, we can't be certain how to do the update,
 							// so we'll just do nothing.
 							//
-							CommitGroupMemership(_who ?? username);
+							CommitGroupMembership(_who ?? username);
 						}
 					}
 				}

@@ -1745,11 +1745,11 @@ DEALLOCATE tbl_cursor; ", dbfilename);
         public override void SetDBFileRule(object ctx, string dbfile, DrasanexDBFileRule rule)
         {
             if (null != rule) {
-                var actionParam = new SqlParameter("@sit", SqlDbType.Int);
-                actionParam.Value = rule.Situation;
+                var situationParam = new SqlParameter("@sit", SqlDbType.Int);
+                situationParam.Value = rule.Situation;
 
-                var sitParam = new SqlParameter("@act", SqlDbType.Int);
-                sitParam.Value = rule.Action;
+                var actionParam = new SqlParameter("@act", SqlDbType.Int);
+                actionParam.Value = rule.Action;
 
                 var setTxIDClause = string.Empty;
                 var insTxIDField = string.Empty;
@@ -1819,7 +1819,7 @@ DEALLOCATE tbl_cursor; ", dbfilename);
                         iParam != null ? string.Format(", {0}", iParam.ParameterName) : string.Empty);
 
                     cmd.Transaction = (SqlTransaction)ctx;
-                    cmd.Parameters.Add(sitParam);
+                    cmd.Parameters.Add(actionParam);
                     if (txIDParam != null){
                         cmd.Parameters.Add(txIDParam);
                     }
@@ -1830,7 +1830,7 @@ DEALLOCATE tbl_cursor; ", dbfilename);
                         cmd.Parameters.Add(iParam);
                     }
                     cmd.Parameters.Add(extraParam);
-                    cmd.Parameters.Add(actionParam);
+                    cmd.Parameters.Add(situationParam);
                     cmd.ExecuteNonQuery();
                 }
 	        }

@@ -160,25 +160,25 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 				}
 				else
 				{
-					string thereBeNull = "";
-					string thereBeNull2 = "";
+					string hostextra = "";
+					string dbextra = "";
 
 					// When the caller runs against this same primary database, rows with a null
 					// host or database also count, as do rows whose odbc value is a 'zssdb:'
 					// alias; other environments match only their own host or such an alias.
 					if (this.SameDatabase(db))
 					{
-						thereBeNull = " OR (zssm_host is null) OR (odbc like 'zssdb:%') ";
-						thereBeNull2 = " OR (zssm_database is null) ";
+						hostextra = " OR (zssm_host is null) OR (odbc like 'zssdb:%') ";
+						dbextra = " OR (zssm_database is null) ";
 					}
 					else
 					{
-						thereBeNull = " OR (odbc like 'zssdb:%') ";
+						hostextra = " OR (odbc like 'zssdb:%') ";
 					}
 					// Only fixed SQL fragments are formatted into the text, and every caller value
 					// goes in as a parameter.
 					cmd.CommandText = string.Format("SELECT CAST(CASE WHEN EXISTS(SELECT * FROM lanvadex.dbfiles WHERE name = @name AND (zssm_host = @host {0}) AND (zssm_database = @database {1})) THEN 1 ELSE 0 END AS BIT)",
-													thereBeNull, thereBeNull2);
+													hostextra, dbextra);
 
 					p = new SqlParameter("@host", SqlDbType.NVarChar, 512);
 					p.Value = db.Connection.DataSource;

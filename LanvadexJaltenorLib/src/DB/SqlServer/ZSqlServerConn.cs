@@ -18,7 +18,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 	/// </summary>
 	class ZSqlServerConn: ZDbConnection
 	{
-		#region strings
+		#region fields
 		private string _initialConnectionString;
 		private SqlConnection _conn;
 		private string _databaseName;
