@@ -339,9 +339,7 @@ namespace Lanvadex.JaltenorLib
             using var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher();
             searcher.QueryFilter = userPrincipal;
             using var results = searcher.FindAll();
-            var resultsCount = results.Count();
-
-            if (resultsCount > 0)
+            if (results.Count() > 0)
                 return true;
 
             return false;
@@ -354,9 +352,7 @@ namespace Lanvadex.JaltenorLib
             using var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher();
             searcher.QueryFilter = groupPrincipal;
             using var results = searcher.FindAll();
-            var resultsCount = results.Count();
-
-            if (resultsCount > 0)
+            if (results.Count() > 0)
                 return true;
 
             return false;

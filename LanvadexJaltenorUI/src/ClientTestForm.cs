@@ -366,9 +366,9 @@ namespace Lanvadex.JaltenorUI
 			executeQueryToolStripMenuItem.Enabled = !running;
 			syncToolStripMenuItem.Enabled = !running;
 
-			foreach (var item in toolStrip1.Items)
+			foreach (ToolStripItem item in toolStrip1.Items)
 			{
-				((ToolStripItem)item).Enabled = !running;
+				item.Enabled = !running;
 			}
 
 			// This runs last because the toolbar loop above disabled CancelQueryBtn along with
@@ -525,7 +525,7 @@ namespace Lanvadex.JaltenorUI
 								string value = raw.sqlite3_column_text(st, i).utf8_to_string() ?? "NULL";
 								if (len > 24576)
 								{
-									value = $"{value.Substring(0, Math.Min(value.Length, 24576) - "[...TRUNCATED]".Length)}{"[...TRUNCATED]"}";
+									value = value.Substring(0, Math.Min(value.Length, 24576) - "[...TRUNCATED]".Length) + "[...TRUNCATED]";
 								}
 
 								dataGridView1.Rows[dgvIndex].Cells[totalColAdded].Value = value;
@@ -571,7 +571,7 @@ namespace Lanvadex.JaltenorUI
 					{
                         toolStripStatusLabel1.Text = "Query Cancelled";
 
-                        ResultText.AppendText($"\r\nQuery cancelled by user.");
+                        ResultText.AppendText("\r\nQuery cancelled by user.");
 						ResultText.Scrolling.ScrollBy(0, ResultText.Lines.Count);
 					}
 				}

@@ -265,7 +265,7 @@ namespace Lanvadex.JaltenorLib.DB
 			ACTION_IGNORE = 1 << 2,
 			ACTION_REJECT = ACTION_ACCEPT | ACTION_IGNORE,
 			ACTION_COLUMN_MERGE = 1 << 3,
-			ACTION_IGNORE_IFF_EXACT_DUPLICATE = 1 << 2 | 1 << 3,
+			ACTION_IGNORE_IFF_EXACT_DUPLICATE = ACTION_IGNORE | ACTION_COLUMN_MERGE,
 		}
 
 		public enum ConflictSituation
@@ -568,7 +568,7 @@ namespace Lanvadex.JaltenorLib.DB
 						}
 					}
 
-					return String.Format(deffmt, fmt);;
+					return String.Format(deffmt, fmt);
 				}
 			}
 
@@ -602,7 +602,7 @@ namespace Lanvadex.JaltenorLib.DB
 							break;
 					}
 
-					return String.Format(deffmt, fmt);;
+					return String.Format(deffmt, fmt);
 				}
 			}
 

@@ -68,8 +68,8 @@ namespace Lanvadex.JaltenorLib.DB
 		/// <summary>
 		/// Both are null, so "no table" and "any table" can't be told apart by value.
 		/// </summary>
-		protected static readonly int? DB_TABLE_NONE = (int?)null;
-		protected static readonly int? DB_TABLE_ANY = (int?)null;
+		protected static readonly int? DB_TABLE_NONE = null;
+		protected static readonly int? DB_TABLE_ANY = null;
 		
 		/// <summary>
 		/// DBNull.Value stands for an unset result, so it can be stored directly in a database

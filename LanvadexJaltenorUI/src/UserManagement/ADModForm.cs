@@ -324,7 +324,7 @@ namespace Lanvadex.JaltenorUI.UserManagement
                     _objectName = picker.SelectedObject.Name;
 
                     // Parse the DN string that was returned from the AD picker to get the group's domain.
-                    var fetchedAttrs = (object[])picker.SelectedObject.FetchedAttributes;
+                    var fetchedAttrs = picker.SelectedObject.FetchedAttributes;
                     var distinguishedName = fetchedAttrs[0].ToString();
                     // For example, "CN=Sales,OU=Groups,DC=corp,DC=example,DC=com" gives
                     // "corp.example.com".

@@ -40,10 +40,10 @@ namespace Lanvadex.JaltenorUI.UserManagement
             GroupMemberListView.BeginUpdate();
 
             var userTable = _authSource.UserDatabase.GetAllUsers(_authSource.UserTable);
-            foreach (var tableRow in userTable.Rows)
+            foreach (System.Data.DataRow tableRow in userTable.Rows)
             {
                 // The first column of each row is taken as the username.
-                var userName = ((System.Data.DataRow) tableRow)[0].ToString();
+                var userName = tableRow[0].ToString();
 
                 var item = new ListViewItem(userName);
                 // A current member missing from the user table gets no item, so it is left out of

@@ -106,7 +106,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
             createtbl.ExecuteNonQuery();
             try
             {
-                DbCommand cmd = (DbCommand)_db.SqlServerConnection.CreateCommand();
+                DbCommand cmd = _db.SqlServerConnection.CreateCommand();
                 cmd.CommandText = insertSql.ToString();
                 cmd.ExecuteNonQuery();
                 _invalidReason = null;

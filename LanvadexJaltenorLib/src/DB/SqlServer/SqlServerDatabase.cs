@@ -647,7 +647,7 @@ ELSE
                 string updateSystem = @"UPDATE [lanvadex].dbfiles set scheme = N'{1}' WHERE name = '{0}' 
 UPDATE [lanvadex].dbfiles SET version = 3 WHERE name = '{0}'";
 
-                var cmd = (DbCommand)this._conn.CreateCommand();
+                var cmd = this._conn.CreateCommand();
                 cmd.CommandText = string.Format(fetchScriptalone, upgrade_operation.DBFileName, "{\"scheme_type\":\"table\",\"table\":\"users\"}");
                 string scheme = (string)cmd.ExecuteScalar();
 
@@ -1353,7 +1353,7 @@ DEALLOCATE tbl_cursor; ", dbfilename);
         internal static bool IsDefaultValueSupported(MsSqlSystemType systemType, string defaultVal, byte scale)
         {
             if (null == defaultVal) return true;
-            return ZDatabase.zum_is_defval_legit((byte[])ZDatabase.to_utf8(new UTF8Encoding(), defaultVal), (byte)systemType, (byte)scale);
+            return ZDatabase.zum_is_defval_legit(ZDatabase.to_utf8(new UTF8Encoding(), defaultVal), (byte)systemType, scale);
         }
 
         internal static bool IsTypeLiteralQuoted(object type)
@@ -1668,11 +1668,11 @@ DEALLOCATE tbl_cursor; ", dbfilename);
             cmd.Prepare();
             if (action == ZConflictResolution.ConflictAction.ACTION_IGNORE)
             {
-                cmd.Parameters["@act"].Value = 4;
+                cmd.Parameters["@act"].Value = (int)ZConflictResolution.ConflictAction.ACTION_IGNORE;
             }
             else
             {
-                cmd.Parameters["@act"].Value = 6;
+                cmd.Parameters["@act"].Value = (int)ZConflictResolution.ConflictAction.ACTION_REJECT;
             }
             if (0 == cmd.ExecuteNonQuery())
             {
@@ -1682,11 +1682,11 @@ DEALLOCATE tbl_cursor; ", dbfilename);
                 cmd.Prepare();
                 if (action == ZConflictResolution.ConflictAction.ACTION_IGNORE)
                 {
-                    cmd.Parameters["@act"].Value = 4;
+                    cmd.Parameters["@act"].Value = (int)ZConflictResolution.ConflictAction.ACTION_IGNORE;
                 }
                 else
                 {
-                    cmd.Parameters["@act"].Value = 6;
+                    cmd.Parameters["@act"].Value = (int)ZConflictResolution.ConflictAction.ACTION_REJECT;
                 }
                 cmd.ExecuteNonQuery();
             }
@@ -1873,7 +1873,7 @@ DEALLOCATE tbl_cursor; ", dbfilename);
                     {
                         if (reader.Read() && !reader.IsDBNull(0))
                         {
-                            properties.Add("min_generation_date_as_ticks", reader.GetDateTime(0).Ticks.ToString());
+                            properties.Add(DrasanexDefines.PROPERTY_MIN_GENERATION_DATE_AS_TICKS, reader.GetDateTime(0).Ticks.ToString());
                         }
                     }
                 }

@@ -334,7 +334,7 @@ namespace Lanvadex.JaltenorLib.DB.SqlServer
 			EnsureConnected();
 			try
 			{
-				var cmd = (DbCommand)_conn.CreateCommand();
+				DbCommand cmd = _conn.CreateCommand();
 				cmd.CommandTimeout = GetTimeoutValue();
 				return cmd;
 			}
