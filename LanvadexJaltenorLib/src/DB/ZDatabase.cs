@@ -302,11 +302,11 @@ namespace Lanvadex.JaltenorLib.DB
 				if(Connection != null)
 				{
 					return Connection.DataSource;
-					}
-					else
-					{
-						return null;
-					}
+				}
+				else
+				{
+					return null;
+				}
 			}
 		}
 

@@ -362,19 +362,19 @@ namespace Lanvadex.JaltenorLib.DB
 						var hostTblName = hostTbl.Name;
 						objCheckedExist[objId] = true;
 					}
-			}
+				}
 				catch (Exception e)
 				{
 					Console.WriteLine(e.ToString());
 					objCheckedExist[objId] = false;
 					isInvalidTbl = true;
-	}
+				}
 
 				if (isInvalidTbl)
-	{
+				{
 					this._tables.Remove(key);
-	}
-}
+				}
+			}
 		}
 
 		public string UserList()
